@@ -43,6 +43,7 @@ namespace irdbServer
         public SystemMessage(ServerConfig config, System.Diagnostics.EventLog log)
         {
             this.config = config;
+            this.eventLog = log;
         }
 
 
