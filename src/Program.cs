@@ -166,6 +166,7 @@ namespace irdbServer
             // The server runs on its own thread so that OnStart can return promptly to the service
             // manager.
             ThreadStart job = new ThreadStart(ServiceMain);
+            server = new ServerClient(config);
             m_thread = new Thread(job);
             m_thread.Start();
 
@@ -195,8 +196,7 @@ namespace irdbServer
         {
             Console.WriteLine("WindowsService:OnStop -  Enter");
             EventLog.WriteEntry(DBConfig.ServiceName + " Stopping", EventLogEntryType.Information);
-            // server is assigned on the worker thread, so it can still be null if a stop arrives
-            // early.
+            // server is null only if OnStart bailed out before creating it.
             if (server != null)
             {
                 server.closeSocket();
@@ -256,8 +256,6 @@ namespace irdbServer
 
         protected void ServiceMain()
         {
-            server = new ServerClient(config);
-
             if (!Util.IsRunningOnMono())
             {
                 server.setStartable(new SystemMessage(config, null));

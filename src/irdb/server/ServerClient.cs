@@ -56,6 +56,8 @@ namespace irdb.server
             catch (Exception) when (closed)
             {
             }
+            // closeSocket() may have come before the listener was created.
+            listener.Stop();
         }
 
         public void closeSocket()
