@@ -108,10 +108,9 @@ namespace irdbServer
             {
                 try
                 {
-                    MessageQueue queue = null;
                     // Failures from constructing the queue land in the catch below and end the
                     // thread. processMessages handles its own errors.
-                    queue = new MessageQueue(config.queue);
+                    MessageQueue queue = new MessageQueue(config.queue);
                     writeLog("Start Processing messages from Queue");
                     processMessages(queue);
                 }
